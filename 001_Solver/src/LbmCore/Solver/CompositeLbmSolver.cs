@@ -37,11 +37,11 @@ public sealed class CompositeLbmSolver
         CompositeGrid grid,
         LbmParameters parameters,
         BoundaryMapping boundaryMapping,
-        Action<int, int, double>? progress = null)
+        Action<int, int, double>? onIteration = null)
     {
         if (grid.RefinementBlocks.Count == 0)
         {
-            var backgroundResult = solver.Solve(grid.BackgroundGrid, parameters, boundaryMapping, progress);
+            var backgroundResult = solver.Solve(grid.BackgroundGrid, parameters, boundaryMapping, onIteration);
             return new CompositeSolveResult(
                 grid,
                 backgroundResult,
@@ -91,7 +91,7 @@ public sealed class CompositeLbmSolver
                 blockBoundaryStarts[i] = BuildBoundaryField(backgroundSession, blocks[i].RefinementBlock);
             }
 
-            var converged = backgroundSession.HasConverged || backgroundSession.Step();
+            var converged = backgroundSession.Step();
             lastCoarseResidual = backgroundSession.Residual;
             var fineResidual = 0.0;
             var interfaceMismatch = 0.0;
@@ -164,7 +164,7 @@ public sealed class CompositeLbmSolver
             totalResidual = Math.Max(Math.Max(lastCoarseResidual, fineResidual), interfaceMismatch);
 
             iteration = backgroundSession.IterationCount;
-            progress?.Invoke(iteration, maxIterationsPerSolve, totalResidual);
+            onIteration?.Invoke(iteration, maxIterationsPerSolve, totalResidual);
 
             if (parameters.ShouldCancel?.Invoke() == true)
             {

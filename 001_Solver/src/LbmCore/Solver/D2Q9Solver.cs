@@ -42,9 +42,9 @@ public sealed class D2Q9Solver
 
     private static readonly ILbmSolverBackend CpuBackend = new CpuLbmSolverBackend();
 
-    public LbmResult Solve(SimulationGrid grid, LbmParameters parameters, BoundaryMapping boundaryMapping, Action<int, int, double>? progress = null)
+    public LbmResult Solve(SimulationGrid grid, LbmParameters parameters, BoundaryMapping boundaryMapping, Action<int, int, double>? onIteration = null)
     {
-        return CreateSession(grid, parameters, boundaryMapping).RunToCompletion(progress);
+        return CreateSession(grid, parameters, boundaryMapping).RunToCompletion(onIteration);
     }
 
     public LbmSolverSession CreateSession(SimulationGrid grid, LbmParameters parameters, BoundaryMapping boundaryMapping)
@@ -242,6 +242,10 @@ public sealed class D2Q9Solver
                     {
                         CollideMrtSoa(state.F, state.FPost, idx, state.CellCount, rho, ux, uy, omega);
                     }
+                    else if (collisionModel == CollisionModel.RegularizedBgk)
+                    {
+                        CollideRegularizedSoa(state.F, state.FPost, idx, state.CellCount, rho, ux, uy, omega);
+                    }
                     else
                     {
                         for (var k = 0; k < 9; k++)
@@ -290,6 +294,12 @@ public sealed class D2Q9Solver
                 if (collisionModel == CollisionModel.Mrt)
                 {
                     CollideMrtSoa(state.F, state.FPost, idx, state.CellCount, rho, ux, uy, omega);
+                    continue;
+                }
+
+                if (collisionModel == CollisionModel.RegularizedBgk)
+                {
+                    CollideRegularizedSoa(state.F, state.FPost, idx, state.CellCount, rho, ux, uy, omega);
                     continue;
                 }
 
@@ -376,6 +386,28 @@ public sealed class D2Q9Solver
         }
     }
 
+    // Regularized BGK: the non-equilibrium part is rebuilt from its second moment before relaxing.
+    private static void CollideRegularizedSoa(double[] f, double[] fPost, int idx, int cellCount, double rho, double ux, double uy, double omega)
+    {
+        double pxx = 0.0, pyy = 0.0, pxy = 0.0;
+        for (var k = 0; k < 9; k++)
+        {
+            var neq = f[k * cellCount + idx] - Equilibrium(k, rho, ux, uy);
+            pxx += Ex[k] * Ex[k] * neq;
+            pyy += Ey[k] * Ey[k] * neq;
+            pxy += Ex[k] * Ey[k] * neq;
+        }
+
+        for (var k = 0; k < 9; k++)
+        {
+            var qxx = (Ex[k] * Ex[k]) - (1.0 / 3.0);
+            var qyy = (Ey[k] * Ey[k]) - (1.0 / 3.0);
+            var qxy = Ex[k] * Ey[k];
+            var neq = 4.5 * W[k] * ((qxx * pxx) + (qyy * pyy) + (2.0 * qxy * pxy));
+            fPost[k * cellCount + idx] = Equilibrium(k, rho, ux, uy) + ((1.0 - omega) * neq);
+        }
+    }
+
     private static void StreamSoa(LbmSoaState state, bool enableParallel, ParallelOptions parallelOptions)
     {
         Array.Clear(state.FNext, 0, state.FNext.Length);
@@ -416,6 +448,7 @@ public sealed class D2Q9Solver
             var sj = j - Ey[k];
             if (si < 0 || si >= state.Nx || sj < 0 || sj >= state.Ny)
             {
+                state.FNext[k * state.CellCount + cell] = state.FPost[k * state.CellCount + cell];
                 continue;
             }
 

@@ -1,0 +1,5 @@
+namespace LbmCore.Solver;
+
+public interface ILbmBoundarySource
+{
+}
