@@ -7,7 +7,7 @@ public static class ResultExportPaths
 {
     public static string GetBaseDirectory()
     {
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "FastWind", "Results");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "FastWind", "Results");
     }
 }
 

@@ -43,7 +43,7 @@ public sealed class SimulationGrid
 
     public int SolidMaskDivisions { get; }
 
-    public (double X, double Y) CellCenter(int i, int j)
+    public (double x, double y) CellCenter(int i, int j)
     {
         return (MinX + ((i + 0.5) * Dx), MinY + ((j + 0.5) * Dy));
     }

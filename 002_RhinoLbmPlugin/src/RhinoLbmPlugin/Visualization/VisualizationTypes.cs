@@ -12,7 +12,9 @@ namespace RhinoLbmPlugin.Visualization
   public enum LegendDisplayMode
   {
     Continuous = 0,
+    FilledLegend = Continuous,
     Step,
+    Contour = Step,
   }
 
   public sealed class LegendOptions

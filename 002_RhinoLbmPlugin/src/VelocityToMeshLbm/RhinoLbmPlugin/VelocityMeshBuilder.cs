@@ -1,6 +1,5 @@
 using LbmCore.Export;
 using LbmCore.Solver;
-using LbmCore.Viz;
 using Rhino.Geometry;
 
 namespace RhinoLbmPlugin.Visualization;

@@ -795,7 +795,7 @@ namespace RhinoLbmPlugin.Commands
                     MaxIterations = maxIter,
                     ResidualThreshold = residualThreshold,
                     RelaxationTime = 0.505,
-                    CollisionModel = CollisionModel.Bgk,
+                    CollisionModel = CollisionModel.Mrt,
                     InletVelocityX = 0.08,
                     InletVelocityY = 0.0,
                     InletBoundary = InletBoundaryModel.PowerLawProfile,
@@ -878,7 +878,7 @@ namespace RhinoLbmPlugin.Commands
                             sectioned,
                             refinementLevel,
                             refinementRatio: 2,
-                            refinementDistanceWorld: refinementDistance);
+                            bufferDistance: refinementDistance);
 
                         if (plan.Blocks.Count == 0)
                         {

@@ -189,7 +189,7 @@ namespace RhinoLbmPlugin.Licensing
             return await ValidateForCommandAsync(ProductCode, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task<LicenseDecision> ValidateForCommandAsync(string commandName, CancellationToken cancellationToken)
+        public async Task<LicenseDecision> ValidateForCommandAsync(string commandName, CancellationToken cancellationToken = default)
         {
             var state = GetLocalState();
             if (state is null || string.IsNullOrWhiteSpace(state.LicenseKey))

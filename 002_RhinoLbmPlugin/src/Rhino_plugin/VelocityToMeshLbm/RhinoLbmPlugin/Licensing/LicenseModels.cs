@@ -90,4 +90,66 @@ namespace RhinoLbmPlugin.Licensing
         [JsonPropertyName("email")]
         public string Email { get; set; } = string.Empty;
     }
+
+    public sealed class TrialCreateResponse
+    {
+        [JsonPropertyName("licenseKey")]
+        public string? LicenseKey { get; set; }
+
+        [JsonPropertyName("licenseType")]
+        public string? LicenseType { get; set; }
+
+        [JsonPropertyName("expiresAtUtc")]
+        public DateTime? ExpiresAtUtc { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+    }
+
+    public enum ValidationStatus
+    {
+        Unknown = 0,
+        Valid,
+        Expired,
+        Revoked,
+        MachineMismatch,
+        NotFound,
+        InvalidResponse,
+        NetworkError,
+        NoLocalLicense,
+    }
+
+    public enum LicenseType
+    {
+        Trial,
+        Commercial,
+    }
+
+    public sealed class LicenseDecision
+    {
+        public bool IsAllowed { get; set; }
+
+        public ValidationStatus Status { get; set; }
+
+        public string Message { get; set; } = string.Empty;
+
+        public LicenseType? LicenseType { get; set; }
+
+        public DateTime? ExpiresAtUtc { get; set; }
+
+        public List<string> Features { get; set; } = new List<string>();
+    }
+
+    public sealed class TrialRequestDecision
+    {
+        public bool IsSuccess { get; set; }
+
+        public string Message { get; set; } = string.Empty;
+
+        public string? LicenseKey { get; set; }
+
+        public LicenseType? LicenseType { get; set; }
+
+        public DateTime? ExpiresAtUtc { get; set; }
+    }
 }

@@ -1,0 +1,9 @@
+namespace RhinoLbmPlugin
+{
+  public enum UiLanguage
+  {
+    RhinoDefault = 0,
+    Chinese,
+    English,
+  }
+}

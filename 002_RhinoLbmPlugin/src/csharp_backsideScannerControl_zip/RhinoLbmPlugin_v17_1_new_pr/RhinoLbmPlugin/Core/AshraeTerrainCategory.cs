@@ -1,0 +1,9 @@
+namespace RhinoLbmPlugin.Commands;
+
+internal enum AshraeTerrainCategory
+{
+    A,
+    B,
+    C,
+    D,
+}
