@@ -88,7 +88,7 @@ namespace Rhino.DocObjects
     {
         private readonly RhinoObject _object;
 
-        internal ObjRef(RhinoObject rhinoObject)
+        public ObjRef(RhinoObject rhinoObject)
         {
             _object = rhinoObject;
         }

@@ -63,6 +63,26 @@ namespace Rhino.Input.Custom
             return line.Trim();
         }
 
+        // Reads lines until one is empty (the default stays) or accepted; false when the input ends.
+        internal bool ReadUntil(string extra, Func<string, bool> accept)
+        {
+            while (true)
+            {
+                var line = ReadAnswer(extra);
+                if (line is null)
+                {
+                    return false;
+                }
+
+                if (line.Length == 0 || accept(line))
+                {
+                    return true;
+                }
+
+                Console.WriteLine("Invalid input: " + line);
+            }
+        }
+
         internal void Fail(Result result) => _commandResult = result;
 
         internal static bool TryParse(string text, out double value) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
@@ -156,28 +176,16 @@ namespace Rhino.Input.Custom
 
         public GetResult Get()
         {
-            while (true)
+            return ReadUntil(" <" + _number.ToString(CultureInfo.InvariantCulture) + ">", line =>
             {
-                var line = ReadAnswer(" <" + _number.ToString(CultureInfo.InvariantCulture) + ">");
-                if (line is null)
-                {
-                    return GetResult.Cancel;
-                }
-
-                if (line.Length == 0)
-                {
-                    return GetResult.Number;
-                }
-
                 if (!TryParse(line, out var value) || (_lowerLimit is { } limit && (_strictlyGreater ? value <= limit : value < limit)))
                 {
-                    Console.WriteLine("Invalid number: " + line);
-                    continue;
+                    return false;
                 }
 
                 _number = value;
-                return GetResult.Number;
-            }
+                return true;
+            }) ? GetResult.Number : GetResult.Cancel;
         }
     }
 
@@ -199,28 +207,16 @@ namespace Rhino.Input.Custom
 
         public GetResult Get()
         {
-            while (true)
+            return ReadUntil(" <" + _number.ToString(CultureInfo.InvariantCulture) + ">", line =>
             {
-                var line = ReadAnswer(" <" + _number.ToString(CultureInfo.InvariantCulture) + ">");
-                if (line is null)
-                {
-                    return GetResult.Cancel;
-                }
-
-                if (line.Length == 0)
-                {
-                    return GetResult.Number;
-                }
-
                 if (!int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) || (_lowerLimit is { } limit && (_strictlyGreater ? value <= limit : value < limit)))
                 {
-                    Console.WriteLine("Invalid integer: " + line);
-                    continue;
+                    return false;
                 }
 
                 _number = value;
-                return GetResult.Number;
-            }
+                return true;
+            }) ? GetResult.Number : GetResult.Cancel;
         }
     }
 
