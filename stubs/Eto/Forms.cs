@@ -10,31 +10,18 @@ namespace Eto.Forms;
 
 public enum Orientation
 {
-    Horizontal,
     Vertical
 }
 
 public enum HorizontalAlignment
 {
-    Left,
-    Center,
-    Right,
     Stretch
 }
 
 public enum MessageBoxType
 {
     Information,
-    Warning,
-    Error,
-    Question
-}
-
-public enum DialogResult
-{
-    None,
-    Ok,
-    Cancel
+    Warning
 }
 
 public class Control
@@ -292,10 +279,9 @@ public class Dialog<T> : Dialog
 
 public static class MessageBox
 {
-    public static DialogResult Show(Control parent, string text, string caption, MessageBoxType type)
+    public static void Show(Control parent, string text, string caption, MessageBoxType type)
     {
         Console.WriteLine("[" + type + "] " + caption + ": " + text);
-        return DialogResult.Ok;
     }
 }
 

@@ -19,20 +19,17 @@ namespace Rhino.DocObjects
 
     public enum ObjectColorSource
     {
-        ColorFromLayer,
         ColorFromObject
     }
 
     public enum TextHorizontalAlignment
     {
         Left,
-        Center,
-        Right
+        Center
     }
 
     public enum TextVerticalAlignment
     {
-        Top,
         Middle,
         Bottom
     }
