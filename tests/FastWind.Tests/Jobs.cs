@@ -53,14 +53,14 @@ internal static class Jobs
         var snapshots = 0;
         var parameters = new LbmParameters
         {
-            MaxIterations = 200,
+            MaxIterations = 600,
             ResidualThreshold = 1e-6,
             RelaxationTime = 0.505,
             CollisionModel = CollisionModel.RegularizedBgk,
             InletVelocityX = velX,
             InletVelocityY = velY,
             OutflowBoundary = OutflowBoundaryModel.ConvectiveRelaxation,
-            SnapshotStride = 100,
+            SnapshotStride = 300,
         };
         var plan = AdaptiveGridPlanner.Create(rectangle.Plane, grid, projected, 1, 2, minCellSize * 6.0);
         var blocks = plan.Blocks.Select(planned => new RefinementBlock(

@@ -105,23 +105,29 @@ public class SolverTests
     }
 
     [Fact]
-    public void RegularizedBgkStaysFiniteAtLowRelaxationTime()
+    public void OpenBoundariesStayFiniteWithRegularizedBgkAtLowRelaxationTime()
     {
+        var grid = Channel(60, 30, 12, 9, 10);
+        for (var i = 12; i < 22; i++)
+        {
+            grid.IsSolid[i, 19] = grid.IsSolid[i, 20] = true;
+        }
+
         var parameters = new LbmParameters
         {
-            MaxIterations = 2500,
+            MaxIterations = 1500,
             ResidualThreshold = 1e-12,
             RelaxationTime = 0.505,
             CollisionModel = CollisionModel.RegularizedBgk,
             InletVelocityX = 0.06,
-            OutflowBoundary = OutflowBoundaryModel.ConvectiveRelaxation,
+            OutflowBoundary = OutflowBoundaryModel.ConvectiveOutflow,
             EnableParallel = true
         };
 
-        var result = new D2Q9Solver().Solve(Channel(120, 62, 30, 29, 4), parameters, BoundaryMapper.FromWind(1, 0));
+        var result = new D2Q9Solver().Solve(grid, parameters, BoundaryMapper.FromWind(1, 0));
 
         Assert.True(AllFinite(result));
-        Assert.InRange(result.MaxSpeed, 0.05, 0.15);
+        Assert.InRange(result.MaxSpeed, 0.06, 0.2);
     }
 
     [Fact]

@@ -408,7 +408,7 @@ public sealed class D2Q9Solver
         }
     }
 
-    private static void StreamSoa(LbmSoaState state, bool enableParallel, ParallelOptions parallelOptions)
+    private static void StreamSoa(LbmSoaState state, double u0x, double u0y, bool enableParallel, ParallelOptions parallelOptions)
     {
         Array.Clear(state.FNext, 0, state.FNext.Length);
 
@@ -418,7 +418,7 @@ public sealed class D2Q9Solver
             {
                 for (var j = 0; j < state.Ny; j++)
                 {
-                    StreamCellSoa(state, i, j);
+                    StreamCellSoa(state, i, j, u0x, u0y);
                 }
             }
 
@@ -429,12 +429,12 @@ public sealed class D2Q9Solver
         {
             for (var j = 0; j < state.Ny; j++)
             {
-                StreamCellSoa(state, i, j);
+                StreamCellSoa(state, i, j, u0x, u0y);
             }
         });
     }
 
-    private static void StreamCellSoa(LbmSoaState state, int i, int j)
+    private static void StreamCellSoa(LbmSoaState state, int i, int j, double u0x, double u0y)
     {
         var cell = CellIndex(i, j, state.Ny);
         if (state.IsSolidFlat[cell])
@@ -448,7 +448,7 @@ public sealed class D2Q9Solver
             var sj = j - Ey[k];
             if (si < 0 || si >= state.Nx || sj < 0 || sj >= state.Ny)
             {
-                state.FNext[k * state.CellCount + cell] = state.FPost[k * state.CellCount + cell];
+                state.FNext[k * state.CellCount + cell] = Equilibrium(k, 1.0, u0x, u0y);
                 continue;
             }
 
@@ -1050,7 +1050,7 @@ public sealed class D2Q9Solver
 
             CopyVelocitySoa(state.Ux, state.Uy, state.PrevUx, state.PrevUy);
             CollideSoa(state, omega, parameters.CollisionModel, enableParallel, parallelOptions);
-            StreamSoa(state, enableParallel, parallelOptions);
+            StreamSoa(state, parameters.InletVelocityX, parameters.InletVelocityY, enableParallel, parallelOptions);
 
             if (boundaryField is not null)
             {
