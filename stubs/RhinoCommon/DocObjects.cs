@@ -170,6 +170,8 @@ namespace Rhino.DocObjects
 
         public DimensionStyle? FindName(string name) => _styles.Find(style => style.Name == name);
 
+        public DimensionStyle? FindId(Guid id) => _styles.Find(style => style.Id == id);
+
         public int Add(DimensionStyle dimstyle, bool reference)
         {
             dimstyle.Id = Guid.NewGuid();

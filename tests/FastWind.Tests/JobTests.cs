@@ -97,6 +97,9 @@ public class JobTests
         var legend = VisualizationObjectLocator.GetLegendObjects(session.Doc);
         Assert.Contains(legend, obj => obj.Attributes.GetUserString("LegendRole") == "Contour" && obj.Geometry is Curve);
         Assert.Contains(legend, obj => obj.Attributes.GetUserString("LegendRole") == "Mesh");
+        var title = (TextEntity)legend.Single(obj => obj.Attributes.GetUserString("LegendRole") == "Title").Geometry;
+        var subtitle = (TextEntity)legend.Single(obj => obj.Attributes.GetUserString("LegendRole") == "Subtitle").Geometry;
+        Assert.True(subtitle.Plane.Origin.Y - title.Plane.Origin.Y > session.Doc.DimStyles.FindId(title.DimensionStyleId)!.TextHeight);
     }
 
     [Fact]

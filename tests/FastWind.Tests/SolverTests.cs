@@ -131,6 +131,21 @@ public class SolverTests
     }
 
     [Fact]
+    public void SpongeLayerDampsHardestAtTheOutflowEdgeAndFadesInward()
+    {
+        // A 4 x 1 row with every population at 1/9: rho 1, u 0, so the rest population is 1/3 below its equilibrium 4/9.
+        var f = Enumerable.Repeat(1.0 / 9.0, 9 * 4).ToArray();
+        var parameters = new LbmParameters { SpongeLayerThickness = 3, SpongeLayerStrength = 1.0 };
+        var applySponge = typeof(D2Q9Solver).GetMethod("ApplySpongeLayerSoa", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        applySponge.Invoke(null, [DomainSide.Right, 4, 1, new bool[4], f, parameters, 4]);
+
+        // The share of that gap left in each cell, inlet side first: the edge layer is fully relaxed.
+        var remaining = f.Take(4).Select(rest => Math.Round((rest - (4.0 / 9.0)) / (-1.0 / 3.0), 3));
+        Assert.Equal([1.0, 0.667, 0.333, 0.0], remaining);
+    }
+
+    [Fact]
     public void CompositeSolveReturnsWithinMaxIterationsOnTheRefinedGrid()
     {
         var background = Channel(40, 20, 14, 8, 4);

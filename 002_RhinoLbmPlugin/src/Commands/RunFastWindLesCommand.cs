@@ -571,7 +571,7 @@ public sealed class RunFastWindLesCommand : Command
         var colorMapInput = new GetOption();
         colorMapInput.SetCommandPrompt(CommandText.ColorMapPreset(languagePreference));
         var colorMapVelocity2Index = colorMapInput.AddOption(ColorMapPreset.Velocity2.ToString());
-        colorMapInput.AddOption(ColorMapPreset.Viridis.ToString());
+        var colorMapViridisIndex = colorMapInput.AddOption(ColorMapPreset.Viridis.ToString());
         var colorMapCividisIndex = colorMapInput.AddOption(ColorMapPreset.Cividis.ToString());
         var colorMapTurboIndex = colorMapInput.AddOption(ColorMapPreset.Turbo.ToString());
         var colorMapBuPuIndex = colorMapInput.AddOption(ColorMapPreset.BuPu.ToString());
@@ -590,7 +590,9 @@ public sealed class RunFastWindLesCommand : Command
                     ? ColorMapPreset.Turbo
                     : colorMapInput.OptionIndex() == colorMapBuPuIndex
                         ? ColorMapPreset.BuPu
-                        : ColorMapPreset.Velocity2;
+                        : colorMapInput.OptionIndex() == colorMapViridisIndex
+                            ? ColorMapPreset.Viridis
+                            : ColorMapPreset.Velocity2;
 
         var computeModeInput = new GetOption();
         computeModeInput.SetCommandPrompt(CommandText.ComputeMode(languagePreference));

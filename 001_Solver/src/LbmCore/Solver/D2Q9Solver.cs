@@ -1918,7 +1918,7 @@ public sealed class D2Q9Solver
         var strength = Clamp(parameters.SpongeLayerStrength, 0.0, 1.0);
         for (var layer = 0; layer < thickness; layer++)
         {
-            var t = strength * (layer + 1) / thickness;
+            var t = strength * (thickness - layer) / thickness;
             foreach (var (i, j) in SideCellsWithOffset(side, nx, ny, layer))
             {
                 var idx = CellIndex(i, j, ny);
@@ -1962,7 +1962,7 @@ public sealed class D2Q9Solver
         var strength = Clamp(parameters.SpongeLayerStrength, 0.0, 1.0);
         for (var layer = 0; layer < thickness; layer++)
         {
-            var t = strength * (layer + 1) / thickness;
+            var t = strength * (thickness - layer) / thickness;
             foreach (var (i, j) in SideCellsWithOffset(side, nx, ny, layer))
             {
                 if (isSolid[i, j])

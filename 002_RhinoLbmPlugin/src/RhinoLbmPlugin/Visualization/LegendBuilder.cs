@@ -125,7 +125,7 @@ namespace RhinoLbmPlugin.Visualization
                 "Title",
                 options);
 
-            var subtitlePoint = new Point3d(origin.X + width * 0.5, titlePoint.Y + subTextHeight * 1.1, 0.0);
+            var subtitlePoint = new Point3d(origin.X + width * 0.5, titlePoint.Y + mainTextHeight * 1.1, 0.0);
             var subtitlePlane = new Plane(subtitlePoint, Vector3d.XAxis, Vector3d.YAxis);
 
             AddLegendText(

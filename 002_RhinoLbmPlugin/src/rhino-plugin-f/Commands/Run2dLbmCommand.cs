@@ -495,7 +495,7 @@ public sealed class Run2dLbmCommand : Command
         var colorMapMode = new GetOption();
         colorMapMode.SetCommandPrompt(CommandText.ColorMapPreset(languagePreference));
         var velocity2Idx = colorMapMode.AddOption(ColorMapPreset.Velocity2.ToString());
-        colorMapMode.AddOption(ColorMapPreset.Viridis.ToString());
+        var viridisIdx = colorMapMode.AddOption(ColorMapPreset.Viridis.ToString());
         var cividisIdx = colorMapMode.AddOption(ColorMapPreset.Cividis.ToString());
         var turboIdx = colorMapMode.AddOption(ColorMapPreset.Turbo.ToString());
         var buPuIdx = colorMapMode.AddOption(ColorMapPreset.BuPu.ToString());
@@ -515,7 +515,9 @@ public sealed class Run2dLbmCommand : Command
                     ? ColorMapPreset.Turbo
                     : selectedColorMapOption == buPuIdx
                         ? ColorMapPreset.BuPu
-                        : ColorMapPreset.Velocity2;
+                        : selectedColorMapOption == viridisIdx
+                            ? ColorMapPreset.Viridis
+                            : ColorMapPreset.Velocity2;
 
         var computeMode = new GetOption();
         computeMode.SetCommandPrompt(CommandText.ComputeMode(languagePreference));

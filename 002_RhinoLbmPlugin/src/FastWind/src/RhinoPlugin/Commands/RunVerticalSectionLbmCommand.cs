@@ -641,6 +641,8 @@ namespace RhinoLbmPlugin.Commands
             int cmapIndex = cmapOption.OptionIndex();
             if (cmapIndex == velocity2OptionIndex)
                 colorMapPreset = ColorMapPreset.Velocity2;
+            else if (cmapIndex == viridisOptionIndex)
+                colorMapPreset = ColorMapPreset.Viridis;
             else if (cmapIndex == cividisOptionIndex)
                 colorMapPreset = ColorMapPreset.Cividis;
             else if (cmapIndex == turboOptionIndex)
