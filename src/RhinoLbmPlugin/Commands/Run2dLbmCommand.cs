@@ -662,9 +662,9 @@ public sealed class Run2dLbmCommand : Command
         var boundary = BoundaryMapper.FromWind(dotX, dotY);
 
         var displayTargetSpeed = 0.06;
-        var leftToDisplay = displayTargetSpeed / Math.Max(windSpeed, 1e-9);
-        var lbmInletVelocityX = dotX * windSpeed * leftToDisplay;
-        var lbmInletVelocityY = dotY * windSpeed * leftToDisplay;
+        var speedToLatticeVelocity = displayTargetSpeed / Math.Max(windSpeed, 1e-9);
+        var lbmInletVelocityX = dotX * windSpeed * speedToLatticeVelocity;
+        var lbmInletVelocityY = dotY * windSpeed * speedToLatticeVelocity;
         var lbmInletMagnitude = Math.Sqrt(
             (lbmInletVelocityX * lbmInletVelocityX) + (lbmInletVelocityY * lbmInletVelocityY));
         const double lbmMaxSafeInletSpeed = 0.08;
@@ -673,10 +673,10 @@ public sealed class Run2dLbmCommand : Command
             var safetyScale = lbmMaxSafeInletSpeed / lbmInletMagnitude;
             lbmInletVelocityX *= safetyScale;
             lbmInletVelocityY *= safetyScale;
-            leftToDisplay *= safetyScale;
+            speedToLatticeVelocity *= safetyScale;
         }
 
-        var displayScale = 1.0 / Math.Max(leftToDisplay, 1e-12);
+        var displayScale = 1.0 / Math.Max(speedToLatticeVelocity, 1e-12);
         var solver = new D2Q9Solver();
         using var cancelTracker = new SolveCancellationTracker();
 
@@ -980,7 +980,7 @@ public sealed class Run2dLbmCommand : Command
             computeModeLabel,
             effectiveThreadCount,
             colorMapLabel));
-        RhinoApp.WriteLine(CommandText.VelocityMapping(languagePreference, leftToDisplay, displayScale));
+        RhinoApp.WriteLine(CommandText.VelocityMapping(languagePreference, speedToLatticeVelocity, displayScale));
 
         // Export result mesh to the export directory
         var exporter = new ResultExportService(exportDir);
@@ -1526,12 +1526,12 @@ public sealed class Run2dLbmCommand : Command
         }
 
         var options = CreateLegendOptions(attributes, fallbackPreset);
-        var domainHeight = Math.Max((bbox.Max.Y - bbox.Min.Y) * 0.82, doc.ModelAbsoluteTolerance * 80.0);
-        var segmentHeight = Math.Max(domainHeight / 18.0, doc.ModelAbsoluteTolerance * 20.0);
-        var itemWidth = Math.Max(segmentHeight * 2.5, Math.Max(bbox.Max.X - bbox.Min.X, doc.ModelAbsoluteTolerance * 100.0) * 0.04);
-        var verticalOffset = Math.Max(((bbox.Max.Y - bbox.Min.Y) - domainHeight) * 0.5, 0.0);
-        var origin = new Point3d(bbox.Max.X + itemWidth, bbox.Min.Y + verticalOffset, bbox.Min.Z);
-        LegendBuilder.Build(doc, origin, segmentHeight, domainHeight, options);
+        var legendHeight = Math.Max((bbox.Max.Y - bbox.Min.Y) * 0.82, doc.ModelAbsoluteTolerance * 80.0);
+        var legendWidth = Math.Max(legendHeight / 18.0, doc.ModelAbsoluteTolerance * 20.0);
+        var legendGap = Math.Max(legendWidth * 2.5, Math.Max(bbox.Max.X - bbox.Min.X, doc.ModelAbsoluteTolerance * 100.0) * 0.04);
+        var verticalOffset = Math.Max(((bbox.Max.Y - bbox.Min.Y) - legendHeight) * 0.5, 0.0);
+        var origin = new Point3d(bbox.Max.X + legendGap, bbox.Min.Y + verticalOffset, bbox.Min.Z);
+        LegendBuilder.Build(doc, origin, legendWidth, legendHeight, options);
     }
 
     private static LegendOptions CreateLegendOptions(ObjectAttributes attributes, ColorMapPreset fallbackPreset)

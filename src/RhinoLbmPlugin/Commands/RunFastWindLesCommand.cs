@@ -144,7 +144,7 @@ public sealed class RunFastWindLesCommand : Command
             return windDirectionInput.CommandResult();
         }
 
-        var flowDir = Vector3d.Unset;
+        var windFromDir = Vector3d.Unset;
         if (windDirectionInput.OptionIndex() == angleInputOptionIndex)
         {
             var windAngleDeg = 0.0;
@@ -159,7 +159,7 @@ public sealed class RunFastWindLesCommand : Command
 
             windAngleDeg = windAngleNumber.Number();
             var headingRadians = RhinoMath.ToRadians(windAngleDeg);
-            flowDir = new Vector3d(Math.Sin(headingRadians), Math.Cos(headingRadians), 0.0);
+            windFromDir = new Vector3d(Math.Sin(headingRadians), Math.Cos(headingRadians), 0.0);
         }
         else
         {
@@ -223,16 +223,16 @@ public sealed class RunFastWindLesCommand : Command
                                                                             ? 112.5
                                                                             : 90.0;
             var selectedHeadingRadians = RhinoMath.ToRadians(selectedHeadingDeg);
-            flowDir = new Vector3d(Math.Cos(selectedHeadingRadians), Math.Sin(selectedHeadingRadians), 0.0);
+            windFromDir = new Vector3d(Math.Cos(selectedHeadingRadians), Math.Sin(selectedHeadingRadians), 0.0);
         }
-        if (!flowDir.Unitize())
+        if (!windFromDir.Unitize())
         {
             RhinoApp.WriteLine(CommandText.InvalidWindDirection(languagePreference));
             return Result.Failure;
         }
 
-        var windFromDir = -flowDir;
-        var sideDir = Vector3d.CrossProduct(Vector3d.ZAxis, windFromDir);
+        var flowDir = -windFromDir;
+        var sideDir = Vector3d.CrossProduct(Vector3d.ZAxis, flowDir);
         if (!sideDir.Unitize())
         {
             RhinoApp.WriteLine(CommandText.InvalidSideDirection(languagePreference));
@@ -275,7 +275,7 @@ public sealed class RunFastWindLesCommand : Command
             foreach (var corner in corners)
             {
                 var planar = new Vector3d(corner.X, corner.Y, 0.0);
-                var sCoord = planar * windFromDir;
+                var sCoord = planar * flowDir;
                 var tCoord = planar * sideDir;
                 if (sCoord < sMin)
                 {
@@ -320,7 +320,7 @@ public sealed class RunFastWindLesCommand : Command
             tMin,
             tMax,
             buildingHeight,
-            windFromDir,
+            flowDir,
             sideDir,
             upstreamOption.CurrentValue,
             downstreamOption.CurrentValue,
@@ -361,7 +361,7 @@ public sealed class RunFastWindLesCommand : Command
                     tMin,
                     tMax,
                     buildingHeight,
-                    windFromDir,
+                    flowDir,
                     sideDir,
                     upstreamOption.CurrentValue,
                     downstreamOption.CurrentValue,
@@ -414,7 +414,7 @@ public sealed class RunFastWindLesCommand : Command
 
         RhinoApp.WriteLine(CommandText.DomainGenerated(languagePreference, buildingHeight, upstreamH, downstreamH, sideH));
 
-        var speed = 5.0;
+        var windSpeedAt10m = 5.0;
         var analysisHeight = Math.Max(buildingHeight, 10.0);
         const double defaultTerrainExponent = 0.16;
         var terrainCategory = AshraeTerrainCategory.C;
@@ -422,7 +422,7 @@ public sealed class RunFastWindLesCommand : Command
 
         var speedInput = new GetNumber();
         speedInput.SetCommandPrompt(CommandText.WindSpeedAt10m(languagePreference));
-        speedInput.SetDefaultNumber(speed);
+        speedInput.SetDefaultNumber(windSpeedAt10m);
         speedInput.SetLowerLimit(1e-4, true);
         _ = speedInput.Get();
         if (speedInput.CommandResult() != Result.Success)
@@ -430,7 +430,7 @@ public sealed class RunFastWindLesCommand : Command
             return speedInput.CommandResult();
         }
 
-        speed = speedInput.Number();
+        windSpeedAt10m = speedInput.Number();
 
         var analysisHeightInput = new GetNumber();
         analysisHeightInput.SetCommandPrompt(CommandText.AnalysisHeight(languagePreference));
@@ -505,18 +505,18 @@ public sealed class RunFastWindLesCommand : Command
             terrainLabel = CommandText.TerrainModeCustom(languagePreference);
         }
 
-        var derivedFreeStreamSpeed = GradientWindProfile.EvaluateSpeed(speed, analysisHeight, terrainExponent);
+        var derivedFreeStreamSpeed = GradientWindProfile.EvaluateSpeed(windSpeedAt10m, analysisHeight, terrainExponent);
 
         RhinoApp.WriteLine(
             CommandText.GradientWindDiagnostics(
                 languagePreference,
-                speed,
+                windSpeedAt10m,
                 analysisHeight,
                 terrainLabel,
                 terrainExponent,
                 derivedFreeStreamSpeed));
 
-        var minCellSize = Math.Max(width, height) / 120.0;
+        var targetCellSize = Math.Max(width, height) / 120.0;
         var iterations = 12000;
         var residualThreshold = 1e-6;
         var sampled = false;
@@ -524,7 +524,7 @@ public sealed class RunFastWindLesCommand : Command
         var sampleStep = 4;
         var refinementEnabled = true;
         var refinementLevel = 1;
-        var refinementDistance = minCellSize * 6.0;
+        var refinementDistance = targetCellSize * 6.0;
         var streamlinesEnabled = true;
         var streamlineSeedSpacing = 4;
         var streamlineMaxSteps = 350;
@@ -532,17 +532,17 @@ public sealed class RunFastWindLesCommand : Command
         var parallelThreadCount = Environment.ProcessorCount;
         var colorMapPreset = ColorMapPreset.Velocity2;
 
-        var dx = new GetNumber();
-        dx.SetCommandPrompt(CommandText.TargetCellSize(languagePreference));
-        dx.SetDefaultNumber(minCellSize);
-        dx.SetLowerLimit(doc.ModelAbsoluteTolerance * 10.0, true);
-        _ = dx.Get();
-        if (dx.CommandResult() != Result.Success)
+        var targetCellSizeInput = new GetNumber();
+        targetCellSizeInput.SetCommandPrompt(CommandText.TargetCellSize(languagePreference));
+        targetCellSizeInput.SetDefaultNumber(targetCellSize);
+        targetCellSizeInput.SetLowerLimit(doc.ModelAbsoluteTolerance * 10.0, true);
+        _ = targetCellSizeInput.Get();
+        if (targetCellSizeInput.CommandResult() != Result.Success)
         {
-            return dx.CommandResult();
+            return targetCellSizeInput.CommandResult();
         }
 
-        minCellSize = dx.Number();
+        targetCellSize = targetCellSizeInput.Number();
 
         var iterationInput = new GetInteger();
         iterationInput.SetCommandPrompt(CommandText.MaxIterations(languagePreference));
@@ -736,14 +736,14 @@ public sealed class RunFastWindLesCommand : Command
             RhinoApp.WriteLine(CommandText.ProjectionWarning(languagePreference, warning));
         }
 
-        var grid = GridBuilder.Build(rectangle, minCellSize, projected, doc);
-        var generatedWorldX = windFromDir * rectangle.Plane.XAxis;
-        var upstreamNormal = windFromDir * rectangle.Plane.YAxis;
-        var boundaryMapping = BoundaryMapper.FromWind(generatedWorldX, upstreamNormal);
+        var grid = GridBuilder.Build(rectangle, targetCellSize, projected, doc);
+        var dotX = flowDir * rectangle.Plane.XAxis;
+        var dotY = flowDir * rectangle.Plane.YAxis;
+        var boundaryMapping = BoundaryMapper.FromWind(dotX, dotY);
 
         var speedToLatticeVelocity = 0.06 / Math.Max(derivedFreeStreamSpeed, 1e-9);
-        var velX = generatedWorldX * derivedFreeStreamSpeed * speedToLatticeVelocity;
-        var velY = upstreamNormal * derivedFreeStreamSpeed * speedToLatticeVelocity;
+        var velX = dotX * derivedFreeStreamSpeed * speedToLatticeVelocity;
+        var velY = dotY * derivedFreeStreamSpeed * speedToLatticeVelocity;
         var targetMagnitude = Math.Sqrt(velX * velX + velY * velY);
         if (targetMagnitude > 0.08 && targetMagnitude > 1e-12)
         {
@@ -862,16 +862,16 @@ public sealed class RunFastWindLesCommand : Command
                         for (var i = 0; i < refinementPlan.Blocks.Count; i++)
                         {
                             var planBlock = refinementPlan.Blocks[i];
-                            var parentCellCountX = Math.Max(8, (planBlock.ParentMaxI - planBlock.ParentMinI + 1) * planBlock.RefinementRatio);
-                            var parentCellCountY = Math.Max(8, (planBlock.ParentMaxJ - planBlock.ParentMinJ + 1) * planBlock.RefinementRatio);
+                            var refinedNx = Math.Max(8, (planBlock.ParentMaxI - planBlock.ParentMinI + 1) * planBlock.RefinementRatio);
+                            var refinedNy = Math.Max(8, (planBlock.ParentMaxJ - planBlock.ParentMinJ + 1) * planBlock.RefinementRatio);
                             var childGrid = GridBuilder.Build(
                                 rectangle.Plane,
                                 planBlock.MinX,
                                 planBlock.MinY,
                                 planBlock.MaxX,
                                 planBlock.MaxY,
-                                parentCellCountX,
-                                parentCellCountY,
+                                refinedNx,
+                                refinedNy,
                                 projected,
                                 doc);
 
@@ -974,12 +974,12 @@ public sealed class RunFastWindLesCommand : Command
                 : sampled
                     ? CommandText.Sampled(languagePreference)
                     : CommandText.Full(languagePreference);
-            VelocityMeshBuildResult videoMeshResult;
+            VelocityMeshBuildResult outputMesh;
             int added;
             if (compositeSolveResult is not null)
             {
-                videoMeshResult = VelocityMeshBuilder.CreateComposite(compositeSolveResult.CompositeGrid, compositeSolveResult.BackgroundResult, compositeSolveResult.RefinementResults, rectangle.Plane, sampled, sampleStep, smooth, speedToDisplayScale, doc.ModelAbsoluteTolerance, projected, colorMapPreset);
-                added = VelocityMeshBuilder.Add(doc, videoMeshResult);
+                outputMesh = VelocityMeshBuilder.CreateComposite(compositeSolveResult.CompositeGrid, compositeSolveResult.BackgroundResult, compositeSolveResult.RefinementResults, rectangle.Plane, sampled, sampleStep, smooth, speedToDisplayScale, doc.ModelAbsoluteTolerance, projected, colorMapPreset);
+                added = VelocityMeshBuilder.Add(doc, outputMesh);
                 RhinoApp.WriteLine(CommandText.VisualizationDiagnostics(
                     languagePreference,
                     outputModeLabel,
@@ -1020,8 +1020,8 @@ public sealed class RunFastWindLesCommand : Command
             }
             else
             {
-                videoMeshResult = VelocityMeshBuilder.Create(grid, rectangle.Plane, stitchedResult, sampled, sampleStep, smooth, speedToDisplayScale, doc.ModelAbsoluteTolerance, projected, colorMapPreset);
-                added = VelocityMeshBuilder.Add(doc, videoMeshResult);
+                outputMesh = VelocityMeshBuilder.Create(grid, rectangle.Plane, stitchedResult, sampled, sampleStep, smooth, speedToDisplayScale, doc.ModelAbsoluteTolerance, projected, colorMapPreset);
+                added = VelocityMeshBuilder.Add(doc, outputMesh);
                 RhinoApp.WriteLine(CommandText.VisualizationDiagnostics(
                     languagePreference,
                     outputModeLabel,
@@ -1073,8 +1073,7 @@ public sealed class RunFastWindLesCommand : Command
             }
 
             doc.Views.Redraw();
-            var finalizedResult = stitchedResult.Residual;
-            var safeResidual = RuntimeCompat.IsFinite(finalizedResult) ? finalizedResult : 0.0;
+            var safeResidual = RuntimeCompat.IsFinite(stitchedResult.Residual) ? stitchedResult.Residual : 0.0;
             solveStopwatch.Stop();
             var elapsed = solveStopwatch.Elapsed;
             var modeLabel = parallelEnabled ? "Parallel" : "Serial";
@@ -1104,7 +1103,7 @@ public sealed class RunFastWindLesCommand : Command
                 speedToDisplayScale));
 
             var exportService = new ResultExportService(exportDirectory);
-            var exportOutcome = exportService.Export(videoMeshResult.ExportDataset);
+            var exportOutcome = exportService.Export(outputMesh.ExportDataset);
             return CommandExportReporter.Report(languagePreference, exportOutcome, RhinoApp.WriteLine);
         }
         finally

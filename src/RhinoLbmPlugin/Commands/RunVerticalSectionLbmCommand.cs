@@ -271,10 +271,9 @@ namespace RhinoLbmPlugin.Commands
                 return languageOption.CommandResult();
             }
             int languageIndex = languageOption.OptionIndex();
-            UiLanguage selectedLanguage = languageIndex == chineseOption
+            languagePreference = languageIndex == chineseOption
                 ? UiLanguage.Chinese
                 : (languageIndex == englishOption ? UiLanguage.English : UiLanguage.RhinoDefault);
-            languagePreference = selectedLanguage;
 
             string exportDirectory = ResultExportPaths.GetBaseDirectory();
             GetString exportDirectoryPrompt = new GetString();
@@ -600,54 +599,54 @@ namespace RhinoLbmPlugin.Commands
 
             ColorMapPreset colorMapPreset = ColorMapPreset.Velocity2;
 
-            var gsinp = new GetNumber();
-            gsinp.SetCommandPrompt(CommandText.TargetCellSize(languagePreference));
-            gsinp.SetDefaultNumber(targetCellSize);
-            gsinp.SetLowerLimit(doc.ModelAbsoluteTolerance * 10.0, true);
-            gsinp.Get();
-            if (gsinp.CommandResult() != Result.Success)
-                return gsinp.CommandResult();
-            targetCellSize = gsinp.Number();
+            var targetCellSizeInput = new GetNumber();
+            targetCellSizeInput.SetCommandPrompt(CommandText.TargetCellSize(languagePreference));
+            targetCellSizeInput.SetDefaultNumber(targetCellSize);
+            targetCellSizeInput.SetLowerLimit(doc.ModelAbsoluteTolerance * 10.0, true);
+            targetCellSizeInput.Get();
+            if (targetCellSizeInput.CommandResult() != Result.Success)
+                return targetCellSizeInput.CommandResult();
+            targetCellSize = targetCellSizeInput.Number();
 
-            var iterinp = new GetInteger();
-            iterinp.SetCommandPrompt(CommandText.MaxIterations(languagePreference));
-            iterinp.SetDefaultInteger(maxIter);
-            iterinp.SetLowerLimit(1, true);
-            iterinp.Get();
-            if (iterinp.CommandResult() != Result.Success)
-                return iterinp.CommandResult();
-            maxIter = iterinp.Number();
+            var maxIterationsInput = new GetInteger();
+            maxIterationsInput.SetCommandPrompt(CommandText.MaxIterations(languagePreference));
+            maxIterationsInput.SetDefaultInteger(maxIter);
+            maxIterationsInput.SetLowerLimit(1, true);
+            maxIterationsInput.Get();
+            if (maxIterationsInput.CommandResult() != Result.Success)
+                return maxIterationsInput.CommandResult();
+            maxIter = maxIterationsInput.Number();
 
-            var resinp = new GetNumber();
-            resinp.SetCommandPrompt(CommandText.ResidualThreshold(languagePreference));
-            resinp.SetDefaultNumber(residualThreshold);
-            resinp.SetLowerLimit(1e-12, true);
-            resinp.Get();
-            if (resinp.CommandResult() != Result.Success)
-                return resinp.CommandResult();
-            residualThreshold = resinp.Number();
+            var residualThresholdInput = new GetNumber();
+            residualThresholdInput.SetCommandPrompt(CommandText.ResidualThreshold(languagePreference));
+            residualThresholdInput.SetDefaultNumber(residualThreshold);
+            residualThresholdInput.SetLowerLimit(1e-12, true);
+            residualThresholdInput.Get();
+            if (residualThresholdInput.CommandResult() != Result.Success)
+                return residualThresholdInput.CommandResult();
+            residualThreshold = residualThresholdInput.Number();
 
-            var cmapOption = new GetOption();
-            cmapOption.SetCommandPrompt(CommandText.ColorMapPreset(languagePreference));
-            int velocity2OptionIndex = cmapOption.AddOption("Velocity2");
-            int viridisOptionIndex = cmapOption.AddOption("Viridis");
-            int cividisOptionIndex = cmapOption.AddOption("Cividis");
-            int turboOptionIndex = cmapOption.AddOption("Turbo");
-            int bupuOptionIndex = cmapOption.AddOption("BuPu");
-            cmapOption.AcceptNothing(true);
-            cmapOption.Get();
-            if (cmapOption.CommandResult() != Result.Success)
-                return cmapOption.CommandResult();
-            int cmapIndex = cmapOption.OptionIndex();
-            if (cmapIndex == velocity2OptionIndex)
+            var colorMapOption = new GetOption();
+            colorMapOption.SetCommandPrompt(CommandText.ColorMapPreset(languagePreference));
+            int velocity2OptionIndex = colorMapOption.AddOption("Velocity2");
+            int viridisOptionIndex = colorMapOption.AddOption("Viridis");
+            int cividisOptionIndex = colorMapOption.AddOption("Cividis");
+            int turboOptionIndex = colorMapOption.AddOption("Turbo");
+            int bupuOptionIndex = colorMapOption.AddOption("BuPu");
+            colorMapOption.AcceptNothing(true);
+            colorMapOption.Get();
+            if (colorMapOption.CommandResult() != Result.Success)
+                return colorMapOption.CommandResult();
+            int colorMapIndex = colorMapOption.OptionIndex();
+            if (colorMapIndex == velocity2OptionIndex)
                 colorMapPreset = ColorMapPreset.Velocity2;
-            else if (cmapIndex == viridisOptionIndex)
+            else if (colorMapIndex == viridisOptionIndex)
                 colorMapPreset = ColorMapPreset.Viridis;
-            else if (cmapIndex == cividisOptionIndex)
+            else if (colorMapIndex == cividisOptionIndex)
                 colorMapPreset = ColorMapPreset.Cividis;
-            else if (cmapIndex == turboOptionIndex)
+            else if (colorMapIndex == turboOptionIndex)
                 colorMapPreset = ColorMapPreset.Turbo;
-            else if (cmapIndex == bupuOptionIndex)
+            else if (colorMapIndex == bupuOptionIndex)
                 colorMapPreset = ColorMapPreset.BuPu;
             else
                 colorMapPreset = ColorMapPreset.Velocity2;
@@ -773,7 +772,7 @@ namespace RhinoLbmPlugin.Commands
             double inletMaxSpeed = 0.0;
             for (int j = 0; j < grid.Ny; j++)
             {
-                double yModel = grid.CellCenter(0, j).Item2;
+                double yModel = grid.CellCenter(0, j).y;
                 double zModel = Math.Max(0.0, sectionPlane.PointAt(0.0, yModel).Z);
                 double speed = GradientWindProfile.EvaluateSpeedAtHeight(windSpeedAt10m, zModel, terrainExponent);
                 inletMaxSpeed = Math.Max(inletMaxSpeed, speed);
@@ -803,7 +802,7 @@ namespace RhinoLbmPlugin.Commands
                     InletBoundary = InletBoundaryModel.PowerLawProfile,
                     InletProfile = (side, i, j) =>
                     {
-                        double yModel = grid.CellCenter(i, j).Item2;
+                        double yModel = grid.CellCenter(i, j).y;
                         double zModel = Math.Max(0.0, sectionPlane.PointAt(0.0, yModel).Z);
                         double speed = GradientWindProfile.EvaluateSpeedAtHeight(
                                 windSpeedAt10m,
@@ -1281,10 +1280,9 @@ namespace RhinoLbmPlugin.Commands
             double legendWidth = Math.Max(legendHeight / 18.0, doc.ModelAbsoluteTolerance * 20.0);
             double gap = Math.Max(legendWidth * 2.5,
                 Math.Max(velocityBounds.Max.X - velocityBounds.Min.X, doc.ModelAbsoluteTolerance * 100.0) * 0.04);
-            double requestedOffsetY = Math.Max(
+            double yOffset = Math.Max(
                 (velocityBounds.Max.Y - velocityBounds.Min.Y - legendHeight) * 0.5,
                 0.0);
-            double yOffset = requestedOffsetY;
             Point3d basePoint = new Point3d(
                 velocityBounds.Max.X + gap,
                 velocityBounds.Min.Y + yOffset,
