@@ -261,7 +261,7 @@ namespace RhinoLbmPlugin.Visualization
             for (int faceIndex = 0; faceIndex < sourceMesh.Faces.Count; faceIndex++)
             {
                 var face = sourceMesh.Faces[faceIndex];
-                int[] originalIndices = new int[4];
+                int[] targetIndices = new int[4];
                 int[] sourceIndices = new int[] { face.A, face.B, face.C, face.D };
                 int vertexCount = face.IsQuad ? 4 : 3;
 
@@ -279,16 +279,16 @@ namespace RhinoLbmPlugin.Visualization
                         uniqueVertices[key] = targetIndex;
                     }
 
-                    originalIndices[localIndex] = targetIndex;
+                    targetIndices[localIndex] = targetIndex;
                 }
 
                 if (face.IsQuad)
                 {
-                    contourMesh.Faces.AddFace(originalIndices[0], originalIndices[1], originalIndices[2], originalIndices[3]);
+                    contourMesh.Faces.AddFace(targetIndices[0], targetIndices[1], targetIndices[2], targetIndices[3]);
                 }
                 else
                 {
-                    contourMesh.Faces.AddFace(originalIndices[0], originalIndices[1], originalIndices[2]);
+                    contourMesh.Faces.AddFace(targetIndices[0], targetIndices[1], targetIndices[2]);
                 }
             }
 

@@ -48,7 +48,7 @@ namespace RhinoLbmPlugin.Visualization
                 }
 
                 var point = background.CellCenter(0, j);
-                var line = TraceComposite(compositeGrid, backgroundResult, refinementResults, plane, point.Item1, point.Item2, stepLength, steps, minSpeed);
+                var line = TraceComposite(compositeGrid, backgroundResult, refinementResults, plane, point.x, point.y, stepLength, steps, minSpeed);
                 if (line is null || line.Count < 2)
                 {
                     continue;
@@ -117,7 +117,7 @@ namespace RhinoLbmPlugin.Visualization
                 }
 
                 var point = grid.CellCenter(0, j);
-                var line = Trace(grid, plane, result, point.Item1, point.Item2, stepLength, steps, minSpeed);
+                var line = Trace(grid, plane, result, point.x, point.y, stepLength, steps, minSpeed);
                 if (line is null || line.Count < 2)
                 {
                     continue;

@@ -692,7 +692,6 @@ public static class VelocityMeshBuilder
 
     private static Vector3 GetCellWorldVelocity(Plane plane, LbmResult result, SimulationGrid grid, int i, int j, double scale)
     {
-        _ = grid;
         return ToWorldVelocity(plane, result.Ux[i, j], result.Uy[i, j], scale);
     }
 
