@@ -95,7 +95,7 @@ public sealed class CompositeLbmSolver
             lastCoarseResidual = backgroundSession.Residual;
             var fineResidual = 0.0;
             var interfaceMismatch = 0.0;
-            var hasImpossibleCouplingUpdate = false;
+            var hasUnconvergedCoupling = false;
             var pendingBlockUpdates = new List<CoarseCellUpdate[]>();
 
             for (var blockIndex = 0; blockIndex < blocks.Length; blockIndex++)
@@ -148,13 +148,13 @@ public sealed class CompositeLbmSolver
 
                 if (blockTotalResidual > parameters.ResidualThreshold)
                 {
-                    hasImpossibleCouplingUpdate = true;
+                    hasUnconvergedCoupling = true;
                 }
             }
 
             ApplyPendingUpdates(backgroundSession, pendingBlockUpdates);
 
-            if (hasImpossibleCouplingUpdate)
+            if (hasUnconvergedCoupling)
             {
                 converged = false;
             }
@@ -338,16 +338,16 @@ public sealed class CompositeLbmSolver
         var mismatch = 0.0;
         var count = 0;
 
-        for (var i = 0; i < grid.Ny; i++)
+        for (var j = 0; j < grid.Ny; j++)
         {
-            AccumulateMismatch(block.Session, backgroundSession, 0, i, grid.MinX + 0.5 * grid.Dx, grid.MinY + (i + 0.5) * grid.Dy, ref mismatch, ref count);
+            AccumulateMismatch(block.Session, backgroundSession, 0, j, grid.MinX + 0.5 * grid.Dx, grid.MinY + (j + 0.5) * grid.Dy, ref mismatch, ref count);
         }
 
         if (grid.Nx > 1)
         {
-            for (var i = 0; i < grid.Ny; i++)
+            for (var j = 0; j < grid.Ny; j++)
             {
-                AccumulateMismatch(block.Session, backgroundSession, grid.Nx - 1, i, grid.MaxX - 0.5 * grid.Dx, grid.MinY + (i + 0.5) * grid.Dy, ref mismatch, ref count);
+                AccumulateMismatch(block.Session, backgroundSession, grid.Nx - 1, j, grid.MaxX - 0.5 * grid.Dx, grid.MinY + (j + 0.5) * grid.Dy, ref mismatch, ref count);
             }
         }
 
@@ -399,7 +399,7 @@ public sealed class CompositeLbmSolver
                 var fineStartI = (bi - rb.ParentMinI) * ratio;
                 var fineStartJ = (bj - rb.ParentMinJ) * ratio;
 
-                var fineSum = 0.0;
+                var fineSumRho = 0.0;
                 var fineSumUx = 0.0;
                 var fineSumUy = 0.0;
                 var sampleCount = 0;
@@ -408,14 +408,14 @@ public sealed class CompositeLbmSolver
                     for (var j = 0; j < ratio; j++)
                     {
                         var fineSample = block.Session.SampleMacroscopicState(fineStartI + i, fineStartJ + j);
-                        fineSum += fineSample.Rho;
+                        fineSumRho += fineSample.Rho;
                         fineSumUx += fineSample.Ux;
                         fineSumUy += fineSample.Uy;
                         sampleCount++;
                     }
                 }
 
-                var avgFineRho = fineSum / sampleCount;
+                var avgFineRho = fineSumRho / sampleCount;
                 var avgFineUx = fineSumUx / sampleCount;
                 var avgFineUy = fineSumUy / sampleCount;
 

@@ -352,17 +352,16 @@ public sealed class D2Q9Solver
         var uSq = ux * ux;
         var vSq = uy * uy;
         var velocitySq = uSq + vSq;
-        var rhoVal = rho;
 
-        var m0Eq = rhoVal;
-        var m1Eq = (-2.0 * rhoVal) + (3.0 * rhoVal * velocitySq);
-        var m2Eq = rhoVal - (3.0 * rhoVal * velocitySq);
-        var m3Eq = rhoVal * ux;
-        var m4Eq = -rhoVal * ux;
-        var m5Eq = rhoVal * uy;
-        var m6Eq = -rhoVal * uy;
-        var m7Eq = rhoVal * (uSq - vSq);
-        var m8Eq = rhoVal * ux * uy;
+        var m0Eq = rho;
+        var m1Eq = (-2.0 * rho) + (3.0 * rho * velocitySq);
+        var m2Eq = rho - (3.0 * rho * velocitySq);
+        var m3Eq = rho * ux;
+        var m4Eq = -rho * ux;
+        var m5Eq = rho * uy;
+        var m6Eq = -rho * uy;
+        var m7Eq = rho * (uSq - vSq);
+        var m8Eq = rho * ux * uy;
 
         mNeq[0] -= 0.0 * (mNeq[0] - m0Eq);
         mNeq[1] -= s4 * (mNeq[1] - m1Eq);
@@ -1393,17 +1392,16 @@ public sealed class D2Q9Solver
         var uSq = ux * ux;
         var vSq = uy * uy;
         var velocitySq = uSq + vSq;
-        var rhoVal = rho;
 
-        var m0Eq = rhoVal;
-        var m1Eq = (-2.0 * rhoVal) + (3.0 * rhoVal * velocitySq);
-        var m2Eq = rhoVal - (3.0 * rhoVal * velocitySq);
-        var m3Eq = rhoVal * ux;
-        var m4Eq = -rhoVal * ux;
-        var m5Eq = rhoVal * uy;
-        var m6Eq = -rhoVal * uy;
-        var m7Eq = rhoVal * (uSq - vSq);
-        var m8Eq = rhoVal * ux * uy;
+        var m0Eq = rho;
+        var m1Eq = (-2.0 * rho) + (3.0 * rho * velocitySq);
+        var m2Eq = rho - (3.0 * rho * velocitySq);
+        var m3Eq = rho * ux;
+        var m4Eq = -rho * ux;
+        var m5Eq = rho * uy;
+        var m6Eq = -rho * uy;
+        var m7Eq = rho * (uSq - vSq);
+        var m8Eq = rho * ux * uy;
 
         mNeq[0] -= 0.0 * (mNeq[0] - m0Eq);
         mNeq[1] -= s4 * (mNeq[1] - m1Eq);
