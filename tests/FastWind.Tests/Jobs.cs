@@ -47,8 +47,8 @@ internal static class Jobs
     {
         var (breps, rectangle, flow, windSpeed) = Tunnel(doc, new Vector3d(0, -1, 0));
         var projected = BrepProjector.ProjectToClosedCurves(breps, rectangle.Plane, doc, out _);
-        var minCellSize = Math.Max(rectangle.Width, rectangle.Height) / 60.0;
-        var grid = GridBuilder.Build(rectangle, minCellSize, projected, doc);
+        var targetCellSize = Math.Max(rectangle.Width, rectangle.Height) / 60.0;
+        var grid = GridBuilder.Build(rectangle, targetCellSize, projected, doc);
         var (boundary, velX, velY, displayScale) = Inlet(rectangle.Plane, flow, windSpeed);
         var snapshots = 0;
         var parameters = new LbmParameters
@@ -62,7 +62,7 @@ internal static class Jobs
             OutflowBoundary = OutflowBoundaryModel.ConvectiveRelaxation,
             SnapshotStride = 300,
         };
-        var plan = AdaptiveGridPlanner.Create(rectangle.Plane, grid, projected, 1, 2, minCellSize * 6.0);
+        var plan = AdaptiveGridPlanner.Create(rectangle.Plane, grid, projected, 1, 2, targetCellSize * 6.0);
         var blocks = plan.Blocks.Select(planned => new RefinementBlock(
             planned.MinX, planned.MinY, planned.MaxX, planned.MaxY, planned.Level, planned.RefinementRatio,
             planned.ParentMinI, planned.ParentMinJ, planned.ParentMaxI, planned.ParentMaxJ,
@@ -114,7 +114,7 @@ internal static class Jobs
             InletBoundary = InletBoundaryModel.PowerLawProfile,
             InletProfile = (side, i, j) =>
             {
-                var zModel = Math.Max(0.0, rectangle.Plane.PointAt(0.0, grid.CellCenter(i, j).Item2).Z);
+                var zModel = Math.Max(0.0, rectangle.Plane.PointAt(0.0, grid.CellCenter(i, j).y).Z);
                 return (GradientWindProfile.EvaluateSpeedAtHeight(5.0, zModel, exponent) * speedToLbmScale, 0.0);
             },
             OutflowBoundary = OutflowBoundaryModel.ConvectiveOutflow,

@@ -50,8 +50,7 @@ public static class AdaptiveGridPlanner
         int refinementRatio,
         double bufferDistance)
     {
-        var level = refinementLevel;
-        var ratio = (int)Math.Pow(refinementRatio, level);
+        var ratio = (int)Math.Pow(refinementRatio, refinementLevel);
         var minimumCells = (MinimumFineCells + ratio - 1) / ratio;
         var boxes = new List<(int MinI, int MinJ, int MaxI, int MaxJ)>();
 
@@ -92,7 +91,7 @@ public static class AdaptiveGridPlanner
             MinY = grid.MinY + (box.MinJ * grid.Dy),
             MaxX = grid.MinX + ((box.MaxI + 1) * grid.Dx),
             MaxY = grid.MinY + ((box.MaxJ + 1) * grid.Dy),
-            Level = level,
+            Level = refinementLevel,
             RefinementRatio = ratio,
             ParentMinI = box.MinI,
             ParentMinJ = box.MinJ,
