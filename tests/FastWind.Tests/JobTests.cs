@@ -1,3 +1,6 @@
+using LbmCore.Model;
+using LbmCore.Solver;
+using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using RhinoLbmPlugin.Visualization;
@@ -73,6 +76,29 @@ public class JobTests
     }
 
     [Fact]
+    public void CompositeStreamlinesStopAtAWallOneShortCellHigh()
+    {
+        // No refinement block and background cells five times shorter than wide; the flow goes up into a wall at 2.0 <= y < 2.2.
+        var doc = RhinoDoc.CreateHeadless(null);
+        var grid = new SimulationGrid(3, 20, 0, 0, 3, 4);
+        var result = new LbmResult { Ux = new double[3, 20], Uy = new double[3, 20], MinSpeed = 1, MaxSpeed = 1 };
+        for (var i = 0; i < 3; i++)
+        {
+            grid.IsSolid[i, 10] = true;
+            for (var j = 0; j < 20; j++)
+            {
+                result.Uy[i, j] = 1;
+            }
+        }
+
+        StreamlineBuilder.BuildComposite(doc, new CompositeGrid(grid, []), result, [], new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis), 1, 1, 100);
+
+        var streamlines = VisualizationObjectLocator.GetStreamlineObjects(doc);
+        Assert.NotEmpty(streamlines);
+        Assert.All(streamlines, obj => Assert.True(obj.Geometry.GetBoundingBox(true).Max.Y < 2.0 || obj.Geometry.GetBoundingBox(true).Min.Y > 2.2));
+    }
+
+    [Fact]
     public void LegendWithoutAVelocityMeshSaysToRunFastWindFirst()
     {
         _ = new HostSession();
@@ -120,7 +146,7 @@ public class JobTests
     {
         var session = new HostSession();
 
-        var output = HostSession.Run("FastWindLicense", "11= abc-123 \n13\n14\n6=\n12\n\n");
+        var output = HostSession.Run("FastWindLicense", "11= abc-123 \n1=2\n13\n14\n6=\n12\n\n");
 
         Assert.Contains("[3] TextBox: " + session.Plugin.LicenseGate.GetMachineCode(), output);
         Assert.Contains("No local license found.", output);

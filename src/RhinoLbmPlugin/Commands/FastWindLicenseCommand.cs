@@ -203,7 +203,7 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             if (!_plugin.LicenseGate.UpdateServerBaseUrl(candidate, out string normalized))
             {
                 RhinoApp.WriteLine(UiText.InvalidServerUrl(CurrentLanguage, normalized));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
@@ -218,7 +218,7 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             if (string.IsNullOrWhiteSpace(email))
             {
                 RhinoApp.WriteLine(UiText.TrialEmailRequired(CurrentLanguage));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
@@ -231,14 +231,14 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             if (!decision.IsSuccess)
             {
                 RhinoApp.WriteLine(UiText.TrialRequestFailed(CurrentLanguage, decision.Message));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
             if (!_plugin.LicenseGate.ActivateFromTrial(decision))
             {
                 RhinoApp.WriteLine(UiText.TrialSaveFailed(CurrentLanguage));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
@@ -261,7 +261,7 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             if (!_plugin.LicenseGate.Activate(key))
             {
                 RhinoApp.WriteLine(UiText.ImportLicenseFailed(CurrentLanguage));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
@@ -280,7 +280,7 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             if (!decision.IsAllowed)
             {
                 RhinoApp.WriteLine(UiText.SyncFailed(CurrentLanguage, decision.Message));
-                RefreshStatus();
+                RefreshStatus(reloadInputs: false);
                 return;
             }
 
@@ -291,20 +291,24 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             RefreshStatus();
         }
 
-        private void RefreshStatus()
+        private void RefreshStatus(bool reloadInputs = true)
         {
             _machineCodeBox.Text = _plugin.LicenseGate.GetMachineCode();
             LicenseState? state = _plugin.LicenseGate.GetLocalState();
-            _emailBox.Text = state?.TrialEmail ?? string.Empty;
-            _serverUrlBox.Text = string.IsNullOrWhiteSpace(_plugin.LicenseGate.GetServerBaseUrl())
+            string serverUrl = string.IsNullOrWhiteSpace(_plugin.LicenseGate.GetServerBaseUrl())
                 ? "https://licensing.example/"
                 : _plugin.LicenseGate.GetServerBaseUrl();
-            _licenseKeyBox.Text = state?.LicenseKey ?? string.Empty;
+            if (reloadInputs)
+            {
+                _emailBox.Text = state?.TrialEmail ?? string.Empty;
+                _serverUrlBox.Text = serverUrl;
+                _licenseKeyBox.Text = state?.LicenseKey ?? string.Empty;
+            }
 
             UiLanguage language = CurrentLanguage;
             var builder = new StringBuilder();
             builder.AppendLine(UiText.StatusMachineId(language, _machineCodeBox.Text ?? string.Empty));
-            builder.AppendLine(UiText.StatusServerUrl(language, _serverUrlBox.Text ?? string.Empty));
+            builder.AppendLine(UiText.StatusServerUrl(language, serverUrl));
             builder.AppendLine(UiText.StatusSummary(language, _plugin.LicenseGate.BuildLocalStatusMessage()));
 
             if (state is null || string.IsNullOrWhiteSpace(state.LicenseKey))
@@ -348,7 +352,7 @@ public sealed class FastWindLicenseCommand : Rhino.Commands.Command
             };
 
             ApplyLocalizedText();
-            RefreshStatus();
+            RefreshStatus(reloadInputs: false);
         }
 
         private void ApplyLocalizedText()

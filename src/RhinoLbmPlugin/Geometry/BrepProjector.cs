@@ -18,7 +18,7 @@ public static class BrepProjector
             var added = false;
             foreach (var mesh in Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh) ?? [])
             {
-                foreach (var outline in mesh.GetOutlines(plane))
+                foreach (var outline in mesh.GetOutlines(plane) ?? [])
                 {
                     var curve = new PolylineCurve(outline);
                     if (curve.IsClosed)

@@ -23,7 +23,7 @@ namespace RhinoLbmPlugin.Visualization
         {
             int spacing = Math.Max(1, seedSpacingCells);
             int steps = Math.Max(8, maxSteps);
-            double dx = compositeGrid.BackgroundGrid.Dx;
+            double dx = Math.Min(compositeGrid.BackgroundGrid.Dx, compositeGrid.BackgroundGrid.Dy);
 
             for (int blockIndex = 0; blockIndex < compositeGrid.RefinementBlocks.Count; blockIndex++)
             {
